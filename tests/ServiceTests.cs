@@ -12,6 +12,7 @@ namespace PriraLix.Tests
         private string _Folder = AppDomain.CurrentDomain.BaseDirectory;
         private string _Sage;
         private string _Queue;
+        private string _Log = AppDomain.CurrentDomain.BaseDirectory + "\\ServiceLog.txt";
         private Process _QueueServer;
 
         private class TestService : Service1
@@ -32,7 +33,7 @@ namespace PriraLix.Tests
         {
             _Sage = Path.Combine(_Folder, "sage");
             _Queue = Path.Combine(_Folder, "queue.json");
-            File.Delete(_Folder + "\\ServiceLog.txt");
+            File.Delete(_Log);
             Directory.CreateDirectory(_Sage);
             File.Delete(Path.Combine(_Sage, "SalesRecord"));
             File.WriteAllText(_Queue, "[{\"Id\":\"7\",\"Type\":\"SalesRecord\",\"Fields\":{\"ACCOUNT_REF\":\"A001\"}},{\"Id\":\"8\",\"Type\":\"SalesRecord\",\"Fields\":{\"ACCOUNT_REF\":\"B002\"}}]");
@@ -60,8 +61,7 @@ namespace PriraLix.Tests
 
         private string Log()
         {
-            string log = _Folder + "\\ServiceLog.txt";
-            return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
+            return File.Exists(_Log) ? File.ReadAllText(_Log) : string.Empty;
         }
 
         private void WaitForLog(string text)
