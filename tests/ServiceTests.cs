@@ -119,9 +119,10 @@ namespace PriraLix.Tests
             Configure("Version", "99");
             new Service1().ScheduleService();
             WaitForLog("SDOEngine.99: Cannot create");
-            Configure("Location", _Sage + "/none");
+            Configure("Location", _Sage + "/none", "PollingPeriod", "43200");
             new Service1().ScheduleService();
             WaitForLog("Sage refused to connect");
+            WaitForLog("Service is stopped");
             Assert.False(File.Exists(Path.Combine(_Sage, "SalesRecord")));
             Assert.Contains("\"8\"", File.ReadAllText(_Queue));
         }

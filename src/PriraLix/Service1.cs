@@ -94,10 +94,7 @@ namespace PriraLix
             catch (Exception ex)
             {
                 WriteToFile("LanreLor Service Error on: {0} " + ex.Message + ex.StackTrace, false);
-                using (ServiceController serviceController = new ServiceController("SimpleService"))
-                {
-                    serviceController.Stop();
-                }
+                Stop();
             }
         }
 
@@ -136,10 +133,7 @@ namespace PriraLix
             catch (Exception ex)
             {
                 WriteToFile("Simple Service Error on: {0} " + ex.Message + ex.StackTrace, false);
-                using (ServiceController serviceController = new ServiceController("SimpleService"))
-                {
-                    serviceController.Stop();
-                }
+                Stop();
             }
         }
 

@@ -58,21 +58,27 @@ namespace SageInterface
                         return logging;
                     }
 
-                    foreach (Request request in requests)
+                    try
                     {
-                        dynamic record = workspace.CreateObject(request.Type);
-                        record.AddNew();
-                        foreach (KeyValuePair<string, string> field in request.Fields)
+                        foreach (Request request in requests)
                         {
-                            record.Fields.Item(field.Key).Value = field.Value;
+                            dynamic record = workspace.CreateObject(request.Type);
+                            record.AddNew();
+                            foreach (KeyValuePair<string, string> field in request.Fields)
+                            {
+                                record.Fields.Item(field.Key).Value = field.Value;
+                            }
+                            bool success = record.Update();
+                            string message = success ? "written to Sage " + request.Type : (string)engine.LastError.Text;
+                            string result = JsonConvert.SerializeObject(new { Success = success, Message = message });
+                            (await client.PostAsync(_URL + "/" + request.Id, new StringContent(result, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                            logging.Add("Request " + request.Id + ": " + message);
                         }
-                        bool success = record.Update();
-                        string message = success ? "written to Sage " + request.Type : (string)engine.LastError.Text;
-                        string result = JsonConvert.SerializeObject(new { Success = success, Message = message });
-                        await client.PostAsync(_URL + "/" + request.Id, new StringContent(result, Encoding.UTF8, "application/json"));
-                        logging.Add("Request " + request.Id + ": " + message);
                     }
-                    workspace.Disconnect();
+                    finally
+                    {
+                        workspace.Disconnect();
+                    }
                 }
             }
             catch (Exception ex)
