@@ -87,7 +87,6 @@ namespace PriraLix
                 }
 
                 TimeSpan timeSpan = scheduledTime.Subtract(DateTime.Now);
-                String schedule = String.Format("{0} day(s) {1} hour(s) {2} minute(s) {3} seconds(s)", timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
                 int dueTime = Convert.ToInt32(timeSpan.TotalMilliseconds);
                 _scheduler.Change(dueTime, Timeout.Infinite);
             }
@@ -126,7 +125,6 @@ namespace PriraLix
                 }
 
                 TimeSpan timeSpan = scheduledTime.Subtract(DateTime.Now);
-                String schedule = String.Format("{0} day(s) {1} hour(s) {2} minute(s) {3} seconds(s)", timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
                 int dueTime = Convert.ToInt32(timeSpan.TotalMilliseconds);
                 _scheduler.Change(dueTime, Timeout.Infinite);
             }
